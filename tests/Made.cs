@@ -17,7 +17,8 @@ static class Made
     public static string Make(string name, params string[] args)
     {
         var path = Path.Combine(Dir, name);
-        var (code, _, err) = Native.RunAsync(Native.Ffmpeg, ["-nostdin", "-v", "error", "-y", .. args, path]).Result;
+        // Run off xunit's sync context, so the blocking wait cannot starve the continuation it waits for.
+        var (code, _, err) = Task.Run(() => Native.RunAsync(Native.Ffmpeg, ["-nostdin", "-v", "error", "-y", .. args, path])).Result;
         Assert.True(code == 0, err);
         return path;
     }
