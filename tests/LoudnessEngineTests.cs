@@ -24,7 +24,7 @@ public class LoudnessEngineTests
                 return Math.Abs(m - tone) < 1 && Math.Abs(i - tone) < 1 && tp > -99;
             }), $"snapshot {loud.Snapshot()}, tone {tone}");
         }
-        finally { loud.Stop(); }
+        finally { Made.StopMidLine(loud, loud.Stop); }
         Assert.Equal((-70.0, -70.0, -70.0, 0.0, -99.0), loud.Snapshot());
     }
 

@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.Reflection;
 using MediaMetricSharp.Services;
 using Xunit;
 
@@ -29,5 +31,18 @@ static class Made
         var end = DateTime.UtcNow.AddSeconds(seconds);
         while (!ok()) { if (DateTime.UtcNow > end) return false; Thread.Sleep(100); }
         return true;
+    }
+
+    /// <summary>
+    /// Stops a meter while its reader holds a line and waits for the meter's lock, as when Stop falls
+    /// between a read and its write; then checks that Stop closed ffmpeg's stderr pipe.
+    /// </summary>
+    public static void StopMidLine(object engine, Action stop)
+    {
+        object Field(string name) => engine.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(engine)!;
+        var err = ((Process)Field("_proc")).StandardError.BaseStream;
+        lock (Field("_lock")) { Thread.Sleep(500); stop(); }
+        Thread.Sleep(300);
+        Assert.Throws<ObjectDisposedException>(() => err.ReadByte());
     }
 }

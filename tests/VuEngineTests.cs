@@ -20,7 +20,7 @@ public class VuEngineTests
             Assert.True(Made.Within(8, () => vu.Snapshot().Take(3).All(v => v > VuEngine.Floor)), string.Join(" ", vu.Snapshot()));
             Assert.All(vu.Snapshot().Skip(3), v => Assert.Equal(-120, v));
         }
-        finally { vu.Stop(); }
+        finally { Made.StopMidLine(vu, vu.Stop); }
         Assert.All(vu.Snapshot(), v => Assert.Equal(-120, v));
     }
 

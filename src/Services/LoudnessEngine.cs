@@ -68,6 +68,8 @@ public sealed class LoudnessEngine
                 {
                     lock (_lock)
                     {
+                        // A line read before Stop must not overwrite the values that Stop reset.
+                        if (tok.IsCancellationRequested) break;
                         M = ReadValue(RxM, line, M);
                         S = ReadValue(RxS, line, S);
                         I = ReadValue(RxI, line, I);
@@ -93,6 +95,8 @@ public sealed class LoudnessEngine
     {
         try { _cts?.Cancel(); } catch { }
         try { if (_proc is { HasExited: false }) _proc.Kill(true); } catch { }
+        // Frees the process handle and its stderr pipe, which Process.Dispose alone leaves open.
+        _proc?.StandardError.Dispose(); _proc?.Dispose();
         _proc = null;
         // Resets to the same idle values as the field initializers.
         lock (_lock) { M = S = I = -70; LRA = 0; TP = -99; }

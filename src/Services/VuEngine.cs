@@ -91,7 +91,8 @@ public sealed class VuEngine
                         // Silence ("inf") is stored as -120, below Floor, so it reads as fully
                         // off.
                         double v = raw.Contains("inf") ? -120.0 : double.Parse(raw, CultureInfo.InvariantCulture);
-                        if (idx >= 0 && idx < 16) lock (_lock) { _levels[idx] = v; }
+                        // A level read before Stop is dropped, so Stop's reset stands.
+                        if (idx >= 0 && idx < 16) lock (_lock) { if (!tok.IsCancellationRequested) _levels[idx] = v; }
                     }
             }
             catch { }
@@ -102,6 +103,8 @@ public sealed class VuEngine
     {
         try { _cts?.Cancel(); } catch { }
         try { if (_proc is { HasExited: false }) _proc.Kill(true); } catch { }
+        // Frees the process handle and its stderr pipe, which Process.Dispose alone leaves open.
+        _proc?.StandardError.Dispose(); _proc?.Dispose();
         _proc = null;
         // All slots go to -120 so stale levels do not remain after stopping or before the first
         // readings.
