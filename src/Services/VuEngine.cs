@@ -53,9 +53,9 @@ public sealed class VuEngine
 
         // amerge só com várias faixas — uma faixa passa direto, sem amerge.
         string chain = take.Count == 1
-            ? $"[0:a:{take[0]}]" + "astats=metadata=1:reset=1:measure_perchannel=RMS_level:measure_overall=none,ametadata=mode=print" + "[a]"
+            ? $"[0:a:{take[0]}]astats=metadata=1:reset=1:measure_perchannel=RMS_level:measure_overall=none,ametadata=mode=print[a]"
             : string.Concat(take.Select(i => $"[0:a:{i}]")) + $"amerge=inputs={take.Count},"
-              + "astats=metadata=1:reset=1:measure_perchannel=RMS_level:measure_overall=none,ametadata=mode=print" + "[a]";
+              + "astats=metadata=1:reset=1:measure_perchannel=RMS_level:measure_overall=none,ametadata=mode=print[a]";
 
         var args = new List<string> { "-hide_banner", "-nostats", "-loglevel", "info" };
         if (startSec > 0.05) { args.Add("-ss"); args.Add(startSec.ToString("0.###", CultureInfo.InvariantCulture)); }
