@@ -9,8 +9,8 @@ public class FfprobeTests
     [Fact]
     public async Task DescribesContainerVideoAndEachAudioTrack()
     {
-        var m = await Ffprobe.ProbeAsync(Made.Av.Value);
-        var r = Ffprobe.Describe(m!, Made.Av.Value);
+        var m = await Ffprobe.ProbeAsync(TestMedia.Av.Value);
+        var r = Ffprobe.Describe(m!, TestMedia.Av.Value);
         Assert.Contains("FORMATO         Matroska / WebM", r);
         Assert.Contains("RESOLUÇÃO       160x120", r);
         Assert.Contains("FPS             25", r);
@@ -30,7 +30,7 @@ public class FfprobeTests
     [Fact]
     public async Task CoverPictureIsNoVideo()
     {
-        var path = Made.Make("cover.mp3", "-f", "lavfi", "-i", "sine=d=1", "-f", "lavfi", "-i", "color=s=64x64:d=1",
+        var path = TestMedia.Make("cover.mp3", "-f", "lavfi", "-i", "sine=d=1", "-f", "lavfi", "-i", "color=s=64x64:d=1",
             "-frames:v", "1", "-map", "0", "-map", "1", "-c:v", "mjpeg", "-disposition:v", "attached_pic");
         var m = (await Ffprobe.ProbeAsync(path))!;
         Assert.DoesNotContain("VÍDEO", Ffprobe.Describe(m, path));

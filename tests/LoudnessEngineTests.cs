@@ -10,7 +10,7 @@ public class LoudnessEngineTests
     [Fact]
     public async Task MetersTheToneLiveAndResetsOnStop()
     {
-        var path = Made.Av.Value;
+        var path = TestMedia.Av.Value;
         var (_, _, log) = await Native.RunAsync(Native.Ffmpeg, ["-nostdin", "-i", path, "-af", "ebur128", "-f", "null", "-"]);
         double tone = double.Parse(Regex.Matches(log, @"I:\s+(-?\d+\.\d)").Last().Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
 
@@ -18,13 +18,13 @@ public class LoudnessEngineTests
         loud.Start(path, 0);
         try
         {
-            Assert.True(Made.Within(8, () =>
+            Assert.True(TestMedia.Within(8, () =>
             {
                 var (m, _, i, _, tp) = loud.Snapshot();
                 return Math.Abs(m - tone) < 1 && Math.Abs(i - tone) < 1 && tp > -99;
             }), $"snapshot {loud.Snapshot()}, tone {tone}");
         }
-        finally { Made.StopMidLine(loud, loud.Stop); }
+        finally { TestMedia.StopMidLine(loud, loud.Stop); }
         Assert.Equal((-70.0, -70.0, -70.0, 0.0, -99.0), loud.Snapshot());
     }
 

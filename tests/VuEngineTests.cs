@@ -8,7 +8,7 @@ public class VuEngineTests
     [Fact]
     public async Task MetersEachChannelOfTheTracksLiveAndResetsOnStop()
     {
-        var path = Made.Av.Value;
+        var path = TestMedia.Av.Value;
         var m = (await Ffprobe.ProbeAsync(path))!;
         var tracks = m.Audio.Select((a, i) => (i, int.Parse(MediaInfo.Str(a, "channels")))).ToList();
 
@@ -17,10 +17,10 @@ public class VuEngineTests
         try
         {
             Assert.Equal(3, vu.ActiveChannels);
-            Assert.True(Made.Within(8, () => vu.Snapshot().Take(3).All(v => v > VuEngine.Floor)), string.Join(" ", vu.Snapshot()));
+            Assert.True(TestMedia.Within(8, () => vu.Snapshot().Take(3).All(v => v > VuEngine.Floor)), string.Join(" ", vu.Snapshot()));
             Assert.All(vu.Snapshot().Skip(3), v => Assert.Equal(-120, v));
         }
-        finally { Made.StopMidLine(vu, vu.Stop); }
+        finally { TestMedia.StopMidLine(vu, vu.Stop); }
         Assert.All(vu.Snapshot(), v => Assert.Equal(-120, v));
     }
 
@@ -28,10 +28,10 @@ public class VuEngineTests
     public void TakesTheFirstTracksThatFitInSixteenChannels()
     {
         var vu = new VuEngine();
-        vu.Start(Made.Av.Value, 0, [(0, 2), (1, 16)]);
+        vu.Start(TestMedia.Av.Value, 0, [(0, 2), (1, 16)]);
         vu.Stop();
         Assert.Equal(2, vu.ActiveChannels);
-        vu.Start(Made.Av.Value, 0, [(0, 18)]);
+        vu.Start(TestMedia.Av.Value, 0, [(0, 18)]);
         vu.Stop();
         Assert.Equal(16, vu.ActiveChannels);
     }

@@ -6,7 +6,7 @@ using Xunit;
 namespace MediaMetricSharp.Tests;
 
 /// <summary>Small media files made once per run with ffmpeg's lavfi sources, in a temp folder.</summary>
-static class Made
+static class TestMedia
 {
     static readonly string Dir = Directory.CreateTempSubdirectory("mms-").FullName;
 
